@@ -1,0 +1,9 @@
+using System;
+
+namespace ELLEDEX.Loca
+{
+	[Serializable]
+	public class CustomLocalizedString
+	{
+	}
+}
