@@ -55,10 +55,14 @@ namespace Rewired
 			return new ActionElementMap { actionId = actionId, axisContribution = axisContribution, elementIdentifierId = elementIdentifierId, keyboardKeyCode = keyboardKeyCode };
 		}
 
+		internal static string strElementName(KeyboardKeyCode _eKey, int _iElementId)
+		{
+			return _eKey != KeyboardKeyCode.None ? _eKey.ToString() : "Element " + _iElementId;
+		}
+
 		public override string ToString()
 		{
-			string strElement = keyboardKeyCode != KeyboardKeyCode.None ? keyboardKeyCode.ToString() : "Element " + elementIdentifierId;
-			return string.Format("{0} -> {1} ({2})", strElement, ReInput.mapping.GetAction(actionId).descriptiveName, axisContribution);
+			return string.Format("{0} -> {1} ({2})", strElementName(keyboardKeyCode, elementIdentifierId), ReInput.mapping.GetAction(actionId).descriptiveName, axisContribution);
 		}
 	}
 
@@ -344,7 +348,7 @@ namespace Rewired
 				ConflictResponse eResponse = ConflictResponse.Ignore;
 				ConflictFoundEvent?.Invoke(new ConflictFoundEventData {
 					conflicts = conflicts,
-					assignment = new ElementAssignment { elementDisplayName = _pollingInfo.keyboardKey != KeyboardKeyCode.None ? _pollingInfo.keyboardKey.ToString() : "Element " + _pollingInfo.elementIdentifierId },
+					assignment = new ElementAssignment { elementDisplayName = ActionElementMap.strElementName(_pollingInfo.keyboardKey, _pollingInfo.elementIdentifierId) },
 					isProtected = conflicts.Any(conflict => !conflict.action.userAssignable),
 					responseCallback = (_eResponse) => eResponse = _eResponse
 				});
