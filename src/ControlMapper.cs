@@ -238,8 +238,8 @@ namespace ELLEDEX.InputUtils.ControlMapper
             bool bIsAllowed = true;
 
 			// 屏蔽错误设备的输入
-			bool bIsWrongmDevice = _pollingInfo.controllerType != _eAllowedControllerType;
-			if (bIsWrongmDevice)
+			bool bIsWrongDevice = _pollingInfo.controllerType != _eAllowedControllerType;
+			if (bIsWrongDevice)
 			{
 				bIsAllowed = false;
 			}
