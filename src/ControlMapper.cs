@@ -131,7 +131,7 @@ namespace ELLEDEX.InputUtils.ControlMapper
                 // Throws if the caller passed a null conflict callback, or if a second unprotected
                 // conflict arrives in the same assignment after it was cleared.
                 s_conflictingActionReplacedCallback(_eventData.conflicts);
-				s_conflictingActionReplacedCallback = null;   // Set to null to make sure this is only fired most once per assignment!
+				s_conflictingActionReplacedCallback = null;   // Set to null to make sure this is only fired at most once per assignment!
             }
         }
 
@@ -237,7 +237,7 @@ namespace ELLEDEX.InputUtils.ControlMapper
             // of them together.
             bool bIsAllowed = true;
 
-			// 屏蔽错误设备的输入
+			// Block input from the wrong device
 			bool bIsWrongDevice = _pollingInfo.controllerType != _eAllowedControllerType;
 			if (bIsWrongDevice)
 			{
@@ -252,7 +252,7 @@ namespace ELLEDEX.InputUtils.ControlMapper
 				bIsAllowed = false;
 			}
 
-			// 屏蔽特定按键
+			// Block specific keys
 			if (_pollingInfo.keyboardKey == KeyboardKeyCode.F1)
 			{
 				bIsAllowed = false;
@@ -328,7 +328,7 @@ namespace ELLEDEX.InputUtils.ControlMapper
             // Rewired's store is written first, then the game settings are saved so that they hold
             // the new controls.
             ReInput.userDataStore.Save();
-            // Call SaveLoadManager because save is CurrentGame will still use the loaded contols!
+            // Call SaveLoadManager because the save in CurrentGame will still use the loaded controls!
             SaveLoadManager.SaveGameSettingsToStorage(null);
             DebugHelper.Log("ReInput.userDataStore.Save()");
         }
