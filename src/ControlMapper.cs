@@ -189,7 +189,7 @@ namespace ELLEDEX.InputUtils.ControlMapper
 
 		private static InputMapper.Context GetInputMapperContext(int _iActionId, Pole _eAxisContribution, ControllerMap controllerMap, ActionElementMap actionElementMap)
 		{
-			InputMapper.Context c = new InputMapper.Context
+			return new InputMapper.Context
             {
                 // Tell the Input Mapper which action we want to map to
                 actionId = _iActionId,
@@ -198,13 +198,11 @@ namespace ELLEDEX.InputUtils.ControlMapper
 				actionElementMapToReplace = actionElementMap,
 				actionRange = _eAxisContribution == Pole.Positive ? AxisRange.Positive : AxisRange.Negative
             };
-
-			return c;
 		}
 
 		private static InputMapper.Options GetInputMapperOptions(ControllerType _eAllowedControllerType)
 		{
-			InputMapper.Options options = new InputMapper.Options
+			return new InputMapper.Options
 			{
 				ignoreMouseXAxis = true,
 				ignoreMouseYAxis = true,
@@ -227,8 +225,6 @@ namespace ELLEDEX.InputUtils.ControlMapper
                 // Custom callback to determine if a given element is allowed to be mapped
                 isElementAllowedCallback = (pollingInfo) => bIsElementAllowedForAssignment(pollingInfo, _eAllowedControllerType)
             };
-
-			return options;
 		}
 
 		private static bool bIsElementAllowedForAssignment(ControllerPollingInfo _pollingInfo, ControllerType _eAllowedControllerType)
@@ -288,8 +284,7 @@ namespace ELLEDEX.InputUtils.ControlMapper
 
 		public static ControllerMap GetControllerMap(ControllerType _eControllerType, int _iControllerId, Player _rePlayer, int _iMapCategoryId, int _iLayoutId)
 		{
-			ControllerMap cMap = _rePlayer.controllers.maps.GetMap (_eControllerType, _iControllerId, _iMapCategoryId, _iLayoutId);
-			return cMap;
+			return _rePlayer.controllers.maps.GetMap (_eControllerType, _iControllerId, _iMapCategoryId, _iLayoutId);
 		}
 
 		public static ControllerMap GetControllerMapInstance(ControllerType _eControllerType, int _iMapCategoryId, int _iLayoutId)
