@@ -1,9 +1,7 @@
 using Rewired;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using LB_Utility.Unity;
-using UnityEngine;
 using ELLEDEX.SaveLoad;
 
 namespace ELLEDEX.InputUtils.ControlMapper

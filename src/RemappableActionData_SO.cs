@@ -1,7 +1,5 @@
-using System;
 using UnityEngine;
 using Rewired;
-using Rewired.Data;
 using ELLEDEX.Loca;
 
 namespace ELLEDEX.InputUtils.ControlMapper

@@ -1,5 +1,4 @@
 using Rewired;
-using UnityEngine;
 
 namespace ELLEDEX.InputUtils.ControlMapper
 {
